@@ -1,0 +1,12 @@
+using UnityEngine;
+
+namespace PeldaTo.Decals
+{
+    public interface IMergeableGeometry
+    {
+    }
+
+    public abstract class EditMeshBehaviour : MonoBehaviour
+    {
+    }
+}
