@@ -1,0 +1,45 @@
+using System.Linq;
+
+using UnityEngine;
+using Xunit;
+
+namespace PeldaTo.Decals.Tests
+{
+    public class DecalObjectTests : Scene
+    {
+        [Fact]
+        public void UpdateDrapesACopyOfTheSourceMeshWhereverTheObjectIsMoved()
+        {
+            Ground(new Vector3(-10, 0, -10), new Vector3(10, 0, 10));
+            Ground(new Vector3(20, 2, -10), new Vector3(40, 2, 10));
+            var quad = new Mesh
+            {
+                vertices = new[] { new Vector3(-1, 0, -1), new Vector3(-1, 0, 1), new Vector3(1, 0, 1), new Vector3(1, 0, -1) },
+                normals = Enumerable.Repeat(new Vector3(0, 1, 0), 4).ToArray(),
+                tangents = Enumerable.Repeat(new Vector4(1, 0, 0, 1), 4).ToArray(),
+                triangles = new[] { 0, 1, 2, 0, 2, 3 }
+            };
+            var decal = Add("Decal");
+            var meshFilter = decal.AddComponent<MeshFilter>();
+            decal.AddComponent<DecalObject>().sourceMesh = quad;
+            decal.transform.position = new Vector3(0, 5, 0);
+
+            decal.SendMessage("Update");
+
+            Assert.All(meshFilter.sharedMesh.vertices, v => Assert.Equal(0.015f - 5, v.y, 4));
+            Assert.All(quad.vertices, v => Assert.Equal(0, v.y));
+
+            decal.transform.position = new Vector3(30, 5, 0);
+            decal.SendMessage("Update");
+
+            Assert.All(meshFilter.sharedMesh.vertices, v => Assert.Equal(2.015f - 5, v.y, 4));
+
+            var empty = Add("Empty");
+            var emptyFilter = empty.AddComponent<MeshFilter>();
+            empty.AddComponent<DecalObject>();
+            empty.SendMessage("Update");
+
+            Assert.Null(emptyFilter.sharedMesh);
+        }
+    }
+}
