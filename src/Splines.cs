@@ -10,5 +10,9 @@ namespace PeldaTo.Splines
 
     public interface ISplineGeneratedGeometry
     {
+        /// <summary>
+        /// Called by the spline with its samples in the object's local space.
+        /// </summary>
+        void Generate(NativeArray<SplineSample> samples, bool loop);
     }
 }
