@@ -1,5 +1,3 @@
-using System.Linq;
-
 using UnityEngine;
 using Xunit;
 
@@ -12,13 +10,7 @@ namespace PeldaTo.Decals.Tests
         {
             Ground(new Vector3(-10, 0, -10), new Vector3(10, 0, 10));
             Ground(new Vector3(20, 2, -10), new Vector3(40, 2, 10));
-            var quad = new Mesh
-            {
-                vertices = new[] { new Vector3(-1, 0, -1), new Vector3(-1, 0, 1), new Vector3(1, 0, 1), new Vector3(1, 0, -1) },
-                normals = Enumerable.Repeat(new Vector3(0, 1, 0), 4).ToArray(),
-                tangents = Enumerable.Repeat(new Vector4(1, 0, 0, 1), 4).ToArray(),
-                triangles = new[] { 0, 1, 2, 0, 2, 3 }
-            };
+            var quad = Facing(new[] { new Vector3(-1, 0, -1), new Vector3(-1, 0, 1), new Vector3(1, 0, 1), new Vector3(1, 0, -1) });
             var decal = Add("Decal");
             var meshFilter = decal.AddComponent<MeshFilter>();
             decal.AddComponent<DecalObject>().sourceMesh = quad;

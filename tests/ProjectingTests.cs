@@ -14,16 +14,6 @@ namespace PeldaTo.Decals.Tests
 {
     public class ProjectingTests : Scene
     {
-        static Mesh Facing(Vector3[] vertices)
-        {
-            return new Mesh
-            {
-                vertices = vertices,
-                normals = Enumerable.Repeat(new Vector3(0, 1, 0), vertices.Length).ToArray(),
-                tangents = Enumerable.Repeat(new Vector4(1, 0, 0, 1), vertices.Length).ToArray()
-            };
-        }
-
         [Fact]
         public void ProjectDrapesTheTargetFromItsOwnVerticesOntoTheGroundBelowOrAbove()
         {

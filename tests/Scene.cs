@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 using UnityEngine;
 using Xunit;
@@ -38,6 +39,19 @@ namespace PeldaTo.Decals.Tests
         }
 
         /// <summary>
+        /// A mesh facing up: normals along y and tangents along x.
+        /// </summary>
+        static protected Mesh Facing(Vector3[] vertices)
+        {
+            return new Mesh
+            {
+                vertices = vertices,
+                normals = Enumerable.Repeat(new Vector3(0, 1, 0), vertices.Length).ToArray(),
+                tangents = Enumerable.Repeat(new Vector4(1, 0, 0, 1), vertices.Length).ToArray()
+            };
+        }
+
+        /// <summary>
         /// A box with four vertices a face, face normals and uv (x, z) across the box.
         /// </summary>
         static protected Mesh Box(Vector3 min, Vector3 max)
@@ -57,9 +71,9 @@ namespace PeldaTo.Decals.Tests
                 normals[i] = faceNormals[i / 4];
                 uv[i] = new Vector2((corner & 1) != 0 ? 1 : 0, (corner & 4) != 0 ? 1 : 0);
             }
+            var quad = new[] { 0, 1, 2, 0, 2, 3 };
             for (int face = 0; face < 6; face++)
             {
-                var quad = new[] { 0, 1, 2, 0, 2, 3 };
                 for (int i = 0; i < 6; i++)
                     triangles[face * 6 + i] = face * 4 + quad[i];
             }

@@ -8,7 +8,7 @@ namespace UnityEngine
 {
     static public class Physics
     {
-        public static bool queriesHitBackfaces;
+        static public bool queriesHitBackfaces;
     }
 
     /// <summary>

@@ -29,7 +29,7 @@ namespace UnityEngine
 
     public class GameObject : Object
     {
-        internal static readonly List<GameObject> scene = new List<GameObject>();
+        static internal readonly List<GameObject> scene = new List<GameObject>();
 
         readonly List<Component> components = new List<Component>();
 
