@@ -81,7 +81,7 @@ namespace PeldaTo.Decals
                 }.Schedule().Complete();
 
                 var strip = new Mesh { vertices = positions, normals = normals, uv = uvs, triangles = triangles };
-                // ProjectExtrusion addresses the strip's tangents.
+                // ProjectExtrusion turns the strip's normals only when it has tangents.
                 strip.RecalculateTangents();
                 Utils.ProjectExtrusion(shape.points, shape.yBounds, transform.localToWorldMatrix, strip, pushDistance);
                 strips.Add(new CombineInstance { mesh = strip });

@@ -90,8 +90,8 @@ namespace PeldaTo.Decals
             {
                 sourceVertices = UnsafeUtility.AddressOf(ref sourceVertices[0]),
                 vertices = UnsafeUtility.AddressOf(ref vertices[0]),
-                normals = UnsafeUtility.AddressOf(ref normals[0]),
-                tangents = UnsafeUtility.AddressOf(ref tangents[0]),
+                normals = hasNormals ? UnsafeUtility.AddressOf(ref normals[0]) : null,
+                tangents = hasNormals ? UnsafeUtility.AddressOf(ref tangents[0]) : null,
                 groundOffset = surfaceBottomOffset,
                 worldToLocal = localToWorld.inverse,
                 hits = hits,
@@ -119,8 +119,8 @@ namespace PeldaTo.Decals
 
         /// <summary>
         /// Drapes a swept strip whose vertices repeat the shape's points every shapeVertices.Length
-        /// vertices. Both arrays must be non-empty, and the target needs normals and tangents since
-        /// their first elements are addressed.
+        /// vertices. Both arrays must be non-empty; the normals are turned only when the target has
+        /// tangents too.
         /// </summary>
         static public unsafe void ProjectExtrusion(Vector3[] shapeVertices, Vector2 shapeYBounds, Matrix4x4 localToWorld, Mesh targetMesh, float pushDistance = 0.015f)
         {
@@ -168,8 +168,8 @@ namespace PeldaTo.Decals
                 shapeVerticesCount = shapeVertices.Length,
                 shapeVertices = UnsafeUtility.AddressOf(ref shapeVertices[0]),
                 vertices = UnsafeUtility.AddressOf(ref vertices[0]),
-                normals = UnsafeUtility.AddressOf(ref normals[0]),
-                tangents = UnsafeUtility.AddressOf(ref tangents[0]),
+                normals = hasNormals ? UnsafeUtility.AddressOf(ref normals[0]) : null,
+                tangents = hasNormals ? UnsafeUtility.AddressOf(ref tangents[0]) : null,
                 groundOffset = surfaceBottomOffset,
                 worldToLocal = localToWorld.inverse,
                 hits = hits,

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 using UnityEngine;
 using Xunit;
 
@@ -25,6 +27,19 @@ namespace PeldaTo.Decals.Tests
             decal.SendMessage("Update");
 
             Assert.All(meshFilter.sharedMesh.vertices, v => Assert.Equal(2.015f - 5, v.y, 4));
+
+            // A source mesh with no normals or tangents is draped too, even while the pooled lists
+            // have never grown.
+            for (int i = 0; i < 3; i++)
+                ListPool<Vector3>.Release(new List<Vector3>());
+            ListPool<Vector4>.Release(new List<Vector4>());
+            var plain = Add("Plain");
+            var plainFilter = plain.AddComponent<MeshFilter>();
+            plain.AddComponent<DecalObject>().sourceMesh = new Mesh { vertices = quad.vertices };
+            plain.transform.position = new Vector3(0, 5, 0);
+            plain.SendMessage("Update");
+
+            Assert.All(plainFilter.sharedMesh.vertices, v => Assert.Equal(0.015f - 5, v.y, 4));
 
             var empty = Add("Empty");
             var emptyFilter = empty.AddComponent<MeshFilter>();
