@@ -163,7 +163,7 @@ namespace PeldaTo.Decals
 
             var raycastJob = RaycastCommand.ScheduleBatch(commands, hits, 1, prepareJob);
 
-            var applyJob = new ApplyRaycastHitsToExtursionMeshJob()
+            var applyJob = new ApplyRaycastHitsToExtrusionMeshJob()
             {
                 shapeVerticesCount = shapeVertices.Length,
                 shapeVertices = UnsafeUtility.AddressOf(ref shapeVertices[0]),
@@ -403,7 +403,7 @@ namespace PeldaTo.Decals.Projecting
     }
 
     [BurstCompile]
-    internal struct ApplyRaycastHitsToExtursionMeshJob : IJobParallelFor
+    internal struct ApplyRaycastHitsToExtrusionMeshJob : IJobParallelFor
     {
         [ReadOnly]
         public NativeArray<RaycastHit> hits;
