@@ -517,7 +517,7 @@ namespace PeldaTo.Decals.Projecting
             var distance = 0.0f;
             var prevPosition = float3.zero;
 
-            var pprevPosition = float3.zero;
+            var prevFlatSideVector = float3.zero;
 
             var qAlignToFront = quaternion.AxisAngle(new float3(0, 1, 0), math.radians(-90));
             var upVector = new float3(0, 1, 0);
@@ -536,15 +536,14 @@ namespace PeldaTo.Decals.Projecting
                     if (sampleIdx == 0)
                     {
                         tan = samples[sampleIdx + 1].position - sample.position;
-                        // pprevPosition holds the previous flat side vector, not a position; here
-                        // it is seeded from the segment before the seam.
-                        pprevPosition = math.cross(math.normalize(sample.position - samples[samples.Length - 2].position), upVector);
+                        // The previous flat side vector is seeded from the segment before the seam.
+                        prevFlatSideVector = math.cross(math.normalize(sample.position - samples[samples.Length - 2].position), upVector);
                     }
                     else if (sampleIdx == samples.Length - 1)
                     {
                         sample = samples[0];
                         tan = sample.position - samples[samples.Length - 2].position;
-                        pprevPosition = math.cross(math.normalize(samples[1].position - sample.position), upVector);
+                        prevFlatSideVector = math.cross(math.normalize(samples[1].position - sample.position), upVector);
                     }
                     else if (sampleIdx == samples.Length - 2)
                     {
@@ -577,7 +576,7 @@ namespace PeldaTo.Decals.Projecting
 
                 // Averaging the previous and current side vectors gives a miter direction at the
                 // corner.
-                var sideVector = math.normalize(pprevPosition + flatSideVector);
+                var sideVector = math.normalize(prevFlatSideVector + flatSideVector);
                 var angle = Vector3.Dot(tangent, sideVector);
 
                 var angleLength = Mathf.Sqrt(1 - angle * angle);
@@ -591,7 +590,7 @@ namespace PeldaTo.Decals.Projecting
                 // origin, not from sample 0.
                 distance += math.distance(prevPosition, sample.position);
                 prevPosition = sample.position;
-                pprevPosition = flatSideVector;
+                prevFlatSideVector = flatSideVector;
 
                 for (int shapeVertexIdx = 0; shapeVertexIdx < shapeVertexCount; shapeVertexIdx++)
                 {
