@@ -577,12 +577,12 @@ namespace PeldaTo.Decals.Projecting
                 // Averaging the previous and current side vectors gives a miter direction at the
                 // corner.
                 var sideVector = math.normalize(prevFlatSideVector + flatSideVector);
-                var angle = Vector3.Dot(tangent, sideVector);
+                var cosAngle = Vector3.Dot(tangent, sideVector);
 
-                var angleLength = Mathf.Sqrt(1 - angle * angle);
+                var sinAngle = Mathf.Sqrt(1 - cosAngle * cosAngle);
                 // Stretches the miter so the strip keeps its width: at a 90 degree turn the
                 // average is 45 degrees off and the factor is about 1.414.
-                sideVector = sideVector / angleLength;
+                sideVector = sideVector / sinAngle;
 
                 sample.position -= sideVector * bias;
 
@@ -607,7 +607,7 @@ namespace PeldaTo.Decals.Projecting
 
                     // Only the across-strip axis is widened by the miter factor; height is
                     // unchanged.
-                    pos.x /= angleLength;
+                    pos.x /= sinAngle;
 
                     pos = math.mul(sampleRot, pos) + sample.position;
 
