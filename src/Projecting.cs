@@ -630,7 +630,7 @@ namespace PeldaTo.Decals.Projecting
                 }
             }
 
-            var triangleIdx = 0;
+            var quadIdx = 0;
 
             for (int sampleIdx = 0; sampleIdx < samples.Length - 1; sampleIdx++)
             {
@@ -640,14 +640,14 @@ namespace PeldaTo.Decals.Projecting
                     // a tube; for an open profile this adds a closing face.
                     var rightBorderOffset = (shapeVertexIdx == shapeVertexCount - 1) ? -(shapeVertexCount - 1) : 1;
 
-                    // triangleIdx counts quads and equals the vertex index in the current ring,
-                    // since every sample except the last adds exactly shapeVertexCount quads.
-                    var ar = triangleIdx + shapeVertexCount;
-                    var br = triangleIdx;
-                    var cr = triangleIdx + rightBorderOffset;
-                    var dr = triangleIdx + rightBorderOffset + shapeVertexCount;
+                    // quadIdx equals the vertex index in the current ring, since every sample
+                    // except the last adds exactly shapeVertexCount quads.
+                    var ar = quadIdx + shapeVertexCount;
+                    var br = quadIdx;
+                    var cr = quadIdx + rightBorderOffset;
+                    var dr = quadIdx + rightBorderOffset + shapeVertexCount;
 
-                    var triBaseIdx = triangleIdx * 6;
+                    var triBaseIdx = quadIdx * 6;
                     
                     UnsafeUtility.WriteArrayElement<int>(triangles, triBaseIdx, cr);
                     UnsafeUtility.WriteArrayElement<int>(triangles, triBaseIdx + 1, br);
@@ -657,7 +657,7 @@ namespace PeldaTo.Decals.Projecting
                     UnsafeUtility.WriteArrayElement<int>(triangles, triBaseIdx + 4, dr);
                     UnsafeUtility.WriteArrayElement<int>(triangles, triBaseIdx + 5, cr);
 
-                    triangleIdx++;
+                    quadIdx++;
                 }
             }
         }
