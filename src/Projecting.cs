@@ -377,7 +377,7 @@ namespace PeldaTo.Decals.Projecting
                 // Uses the source vertex height even when the rays came from the target, so
                 // takeSourceVertices=false assumes both meshes share heights.
                 var neededGroundOffset = src.y - groundOffset;
-                var worldPoint = (Vector3)(closestHit.point + closestHit.normal * neededGroundOffset);
+                var worldPoint = closestHit.point + closestHit.normal * neededGroundOffset;
 
                 var localPoint = math.mul(worldToLocal, new float4(worldPoint, 1.0f)).xyz;
                 UnsafeUtility.WriteArrayElement<float3>(vertices, index, localPoint);
@@ -451,7 +451,7 @@ namespace PeldaTo.Decals.Projecting
                 // GenerateTileMeshJob lays rings out shape-major per sample.
                 var shapeVertex = UnsafeUtility.ReadArrayElement<float3>(shapeVertices, index % shapeVerticesCount);
                 var neededGroundOffset = shapeVertex.y - groundOffset;
-                var worldPoint = (Vector3)(closestHit.point + closestHit.normal * neededGroundOffset);
+                var worldPoint = closestHit.point + closestHit.normal * neededGroundOffset;
 
                 var localPoint = math.mul(worldToLocal, new float4(worldPoint, 1.0f)).xyz;
                 UnsafeUtility.WriteArrayElement<float3>(vertices, index, localPoint);
