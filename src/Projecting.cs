@@ -601,7 +601,7 @@ namespace PeldaTo.Decals.Projecting
 
                     pos *= scale;
 
-                    var sampleRot = quaternion.LookRotation(math.normalize(sideVector), new float3(0, 1, 0));
+                    var sampleRot = quaternion.LookRotation(math.normalize(sideVector), upVector);
 
                     sampleRot = math.mul(qAlignToFront, sampleRot);
 
