@@ -286,7 +286,7 @@ namespace PeldaTo.Decals
 
 
                 // Points come in edge pairs, so duplicates are kept and the count is always even.
-                for (int i = 0, count = pointsCount; i < count; i++)
+                for (int i = 0; i < pointsCount; i++)
                 {
                     shape.points[i] = vertices[shapeIndices[i]];
                     shape.points[i].z = 0.0f;
@@ -294,7 +294,7 @@ namespace PeldaTo.Decals
 
                 if (hasNormals)
                 {
-                    for (int i = 0, count = pointsCount; i < count; i++)
+                    for (int i = 0; i < pointsCount; i++)
                     {
                         shape.normals[i] = normals[shapeIndices[i]];
                         // Depth is dropped so the normal lies in the cross-section plane; it is
@@ -305,7 +305,7 @@ namespace PeldaTo.Decals
 
                 if (hasUVs)
                 {
-                    for (int i = 0, count = pointsCount; i < count; i++)
+                    for (int i = 0; i < pointsCount; i++)
                         shape.uCoords[i] = uv0[shapeIndices[i]].x;
                 }
             }
