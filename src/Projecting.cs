@@ -688,9 +688,9 @@ namespace PeldaTo.Decals.Projecting
             // object's tilt.
             var worldDirection = -localToWorld.c1.xyz;
 
-            // Layer mask -5 has all bits set but bit 2, so every layer except layer 2 is tested.
-            commands[index * 2] = new RaycastCommand(worldPoint, worldDirection, float.MaxValue, -5);
-            commands[index * 2 + 1] = new RaycastCommand(worldPoint, -worldDirection, float.MaxValue, -5);
+            // DefaultRaycastLayers has all bits set but bit 2, so every layer except layer 2 is tested.
+            commands[index * 2] = new RaycastCommand(worldPoint, worldDirection, float.MaxValue, Physics.DefaultRaycastLayers);
+            commands[index * 2 + 1] = new RaycastCommand(worldPoint, -worldDirection, float.MaxValue, Physics.DefaultRaycastLayers);
         }
     }
 
@@ -723,7 +723,7 @@ namespace PeldaTo.Decals.Projecting
             var worldPoint = math.mul(localToWorld, new float4(localPoint, 1.0f)).xyz;
             var worldDirection = math.normalize(math.mul(localToWorld, new float4(localNormal, 0.0f)).xyz);
 
-            commands[index] = new RaycastCommand(worldPoint, -worldDirection, float.MaxValue, -5);
+            commands[index] = new RaycastCommand(worldPoint, -worldDirection, float.MaxValue, Physics.DefaultRaycastLayers);
         }
     }
 }

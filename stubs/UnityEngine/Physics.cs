@@ -8,6 +8,11 @@ namespace UnityEngine
 {
     static public class Physics
     {
+        /// <summary>
+        /// Every layer but layer 2, Ignore Raycast.
+        /// </summary>
+        public const int DefaultRaycastLayers = ~(1 << 2);
+
         static public bool queriesHitBackfaces;
     }
 
