@@ -1,5 +1,5 @@
 // Stands in for Unity's Unity.Mathematics and Unity.Burst packages; not Unity's code. Only the members
-// the project calls, following Unity's documented conventions (see ../shared/PLAN.md).
+// the project calls, following Unity's documented conventions.
 using System;
 
 using UnityEngine;
